@@ -77,6 +77,7 @@ namespace LdapValidatorGui
             lblTitle.ForeColor = Color.White;
             lblTitle.AutoSize = true;
             lblTitle.Location = new Point(14, 8);
+            lblTitle.UseMnemonic = false;
 
             Label lblSubtitle = new Label();
             lblSubtitle.Text = "Active Directory & OpenLDAP Connectivity, Security & Authentication Diagnostic Tool";
@@ -84,6 +85,7 @@ namespace LdapValidatorGui
             lblSubtitle.ForeColor = Color.FromArgb(200, 225, 245);
             lblSubtitle.AutoSize = true;
             lblSubtitle.Location = new Point(16, 35);
+            lblSubtitle.UseMnemonic = false;
 
             headerPanel.Controls.Add(lblTitle);
             headerPanel.Controls.Add(lblSubtitle);
@@ -190,6 +192,7 @@ namespace LdapValidatorGui
             actionBarPanel.Dock = DockStyle.Top;
             actionBarPanel.Height = 52;
             actionBarPanel.Padding = new Padding(16, 6, 16, 6);
+            this.Controls.Add(actionBarPanel);
 
             this.btnTest = new Button();
             this.btnTest.Text = "▶  Test Connection";
@@ -244,7 +247,6 @@ namespace LdapValidatorGui
             actionBarPanel.Controls.Add(this.lblStatus);
             actionBarPanel.Controls.Add(this.btnCopyLog);
             actionBarPanel.Controls.Add(this.btnClearLog);
-            this.Controls.Add(actionBarPanel);
 
             // TabControl (Results Panel)
             this.tabControl = new TabControl();
@@ -296,6 +298,10 @@ namespace LdapValidatorGui
             tabPanelContainer.Controls.Add(this.tabControl);
             this.Controls.Add(tabPanelContainer);
 
+            // Controls docked to the top are laid out from the last added, so these keep the
+            // header above the inputs and the action bar below them.
+            inputContainer.BringToFront();
+            actionBarPanel.BringToFront();
             tabPanelContainer.BringToFront();
 
             LogMessage("LDAP & LDAPS Connection & Credential Validator initialized.", Color.FromArgb(100, 180, 255));
@@ -455,6 +461,8 @@ namespace LdapValidatorGui
                 if (!passed) allPassed = false;
             }
 
+            // A cancel that cut a test short ends the run as canceled, not as failed.
+            if (worker.CancellationPending) { e.Cancel = true; return; }
             e.Result = allPassed;
         }
 
