@@ -16,6 +16,19 @@ namespace LdapValidatorGui.Tests
     {
         private const string Admin = "cn=admin,dc=example,dc=org";
 
+        // Mono's WinForms keeps posts from other threads in a ring of 10 slots that, when it grows
+        // while wrapped around, copies the slots out of order: a run's completion could then be
+        // handled before its reports. Growing the ring once with empty posts keeps them in order.
+        static MainFormTests()
+        {
+            using (Control control = new Control())
+            {
+                control.CreateControl();
+                for (int i = 0; i < 1000; i++) control.BeginInvoke((Action)(() => { }));
+                Application.DoEvents();
+            }
+        }
+
         private static T Field<T>(MainForm form, string name)
         {
             return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
