@@ -824,13 +824,13 @@ namespace LdapValidatorGui
             
             if (cert.IsValidChain)
             {
-                ListViewItem libm = AddLvItem(lvCert, "Chain Trust", "VALID (Root CA is trusted)");
-                libm.ForeColor = Color.Green;
+                ListViewItem trustItem = AddLvItem(lvCert, "Chain Trust", "VALID (Root CA is trusted)");
+                trustItem.ForeColor = Color.Green;
             }
             else
             {
-                ListViewItem lib = AddLvItem(lvCert, "Chain Trust", "UNTRUSTED / INCOMPLETE");
-                lib.ForeColor = Color.OrangeRed;
+                ListViewItem trustItem = AddLvItem(lvCert, "Chain Trust", "UNTRUSTED / INCOMPLETE");
+                trustItem.ForeColor = Color.OrangeRed;
                 for (int i = 0; i < cert.ChainErrors.Count; i++)
                 {
                     AddLvItem(lvCert, $"Chain Warning #{i + 1}", cert.ChainErrors[i]);
